@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using GitHammer.Helpers.Git.Models;
 using GitHammer.Services;
-using LibGit2Sharp;
 
 namespace GitHammer
 {

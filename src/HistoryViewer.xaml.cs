@@ -6,10 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using GitHammer.Helpers.Git.Models;
-using GitHammer.Helpers;
 using GitHammer.Services;
-using GitHammer.Util.DarkMessageBox;
-using GitHammer.Util.Settings;
+using static GitHammer.Util.Settings;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using Path = System.Windows.Shapes.Path;
@@ -1254,7 +1252,7 @@ public partial class HistoryViewer : Window
         var loggedInAccount = UserSettings.GetActiveAccount();
         // .Result blocks the UI thread for the whole rebase. The main branch name is fixed to
         // "main".
-        var result = _gitRepositoryManager.RebaseOntoMain(branch, loggedInAccount.Username, loggedInAccount.GitToken,
+        var result = _gitRepositoryManager.RebaseOntoMain(branch, loggedInAccount.Username, loggedInAccount.GetDecryptedToken(),
             loggedInAccount.Email, "main", targetCommitPoint).Result;
 
         if (result)

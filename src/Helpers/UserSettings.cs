@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using GitHammer.Util;
 using Path = System.IO.Path;

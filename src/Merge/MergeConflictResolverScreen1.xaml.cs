@@ -1,6 +1,6 @@
 using GitHammer.Containers;
 using GitHammer.Util;
-using GitHammer.Util.Settings;
+using static GitHammer.Util.Settings;
 using LibGit2Sharp;
 using System;
 using System.Collections.Generic;

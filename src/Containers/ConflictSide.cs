@@ -1,0 +1,7 @@
+namespace GitHammer.Containers;
+
+public enum ConflictSide
+{
+    Mine,
+    Theirs
+}

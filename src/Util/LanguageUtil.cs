@@ -1,0 +1,16 @@
+using System.Globalization;
+
+namespace GitHammer.Util;
+
+public static class LanguageUtil
+{
+    /// <summary>
+    /// Switches the UI culture, so Resource strings come in that language from now on.
+    /// </summary>
+    public static void SetLanguage(string languageCode)
+    {
+        var culture = CultureInfo.GetCultureInfo(languageCode);
+        CultureInfo.CurrentUICulture = culture;
+        CultureInfo.DefaultThreadCurrentUICulture = culture;
+    }
+}
