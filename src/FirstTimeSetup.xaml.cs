@@ -390,6 +390,7 @@ namespace GitHammer
                 // The saved settings keep exactly one account and one repository mapping; earlier
                 // lists are replaced, not merged.
                 UserSettings.ExpertiseLevel = SelectedGitExperticeLevelOld;
+                UserSettings.Engine = (cmbEngineSelection.SelectedItem as ComboBoxItem)?.Content.ToString();
                 UserSettings.Accounts = new List<UserAccount>
                 {
                     new UserAccount
