@@ -38,25 +38,17 @@ public class GitRepositoryManagerAdapter(string repositoryPath) : IGitRepository
     });
 
     public Task<List<Change>> GetChangesAsync() => Read(repo =>
-    {
-        var changes = repo.Diff.Compare<Patch>(repo.Head.Tip?.Tree, DiffTargets.Index | DiffTargets.WorkingDirectory)
-            .Select(ToChange).ToList();
-        var newFiles = repo.RetrieveStatus(new StatusOptions { RecurseUntrackedDirs = true })
-            .Untracked.Select(entry => entry.FilePath).ToList();
-        if (newFiles.Count > 0)
-            changes.AddRange(repo.Diff.Compare<Patch>(newFiles, true).Select(ToChange));
-        return changes;
-    });
+        repo.Diff.Compare<Patch>(repo.Head.Tip?.Tree, DiffTargets.Index | DiffTargets.WorkingDirectory)
+            .Select(ToChange).ToList());
 
     public Task<bool> RevertFileAsync(string fileName, ChangeKind changeType) => Try(repo =>
     {
         switch (changeType)
         {
-            case ChangeKind.Untracked:
-                File.Delete(Path.Combine(repo.Info.WorkingDirectory, fileName));
-                break;
             case ChangeKind.Added:
-                Commands.Remove(repo, fileName);
+                repo.Index.Remove(fileName);
+                repo.Index.Write();
+                File.Delete(Path.Combine(repo.Info.WorkingDirectory, fileName));
                 break;
             default:
                 repo.CheckoutPaths("HEAD", [fileName], new CheckoutOptions { CheckoutModifiers = CheckoutModifiers.Force });
