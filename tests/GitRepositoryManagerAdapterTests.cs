@@ -87,6 +87,7 @@ public class GitRepositoryManagerAdapterTests : IDisposable
         Assert.Contains("+fresh", changes[0].Diff);
         Assert.Equal(ChangeKind.Modified, changes[1].ChangeType);
         Assert.Contains("+world", changes[1].Diff);
+        Assert.All(changes, c => Assert.True(c.ShouldShowRevertButton));
 
         foreach (var change in changes)
             Assert.True(await manager.RevertFileAsync(change.FileName, change.ChangeType));
@@ -120,6 +121,7 @@ public class GitRepositoryManagerAdapterTests : IDisposable
         Assert.Equal("level.txt", change.FileName);
         Assert.Equal(ChangeKind.Added, change.ChangeType);
         Assert.Contains("+level 1", change.Diff);
+        Assert.False(change.ShouldShowRevertButton);
     }
 
     [Fact]

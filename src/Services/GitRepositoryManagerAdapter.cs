@@ -39,20 +39,20 @@ public class GitRepositoryManagerAdapter(string repositoryPath) : IGitRepository
 
     public Task<List<Change>> GetChangesAsync() => Read(repo =>
         repo.Diff.Compare<Patch>(repo.Head.Tip?.Tree, DiffTargets.Index | DiffTargets.WorkingDirectory)
-            .Select(ToChange).ToList());
+            .Select(entry => ToChange(entry, true)).ToList());
 
     public Task<bool> RevertFileAsync(string fileName, ChangeKind changeType) => Try(repo =>
     {
-        switch (changeType)
+        // A new file is dropped; any other change is restored from HEAD.
+        if (changeType == ChangeKind.Added)
         {
-            case ChangeKind.Added:
-                repo.Index.Remove(fileName);
-                repo.Index.Write();
-                File.Delete(Path.Combine(repo.Info.WorkingDirectory, fileName));
-                break;
-            default:
-                repo.CheckoutPaths("HEAD", [fileName], new CheckoutOptions { CheckoutModifiers = CheckoutModifiers.Force });
-                break;
+            repo.Index.Remove(fileName);
+            repo.Index.Write();
+            File.Delete(Path.Combine(repo.Info.WorkingDirectory, fileName));
+        }
+        else
+        {
+            repo.CheckoutPaths("HEAD", [fileName], new CheckoutOptions { CheckoutModifiers = CheckoutModifiers.Force });
         }
         return true;
     });
@@ -110,7 +110,7 @@ public class GitRepositoryManagerAdapter(string repositoryPath) : IGitRepository
     public Task<List<Change>> FetchChangesForCommitAsync(string commitSha) => Read(repo =>
     {
         var commit = repo.Lookup<Commit>(commitSha);
-        return repo.Diff.Compare<Patch>(commit.Parents.FirstOrDefault()?.Tree, commit.Tree).Select(ToChange).ToList();
+        return repo.Diff.Compare<Patch>(commit.Parents.FirstOrDefault()?.Tree, commit.Tree).Select(entry => ToChange(entry, false)).ToList();
     });
 
     public Task<int> CloneRepositoryAsync(string url, string path, string username, string token)
@@ -232,8 +232,11 @@ public class GitRepositoryManagerAdapter(string repositoryPath) : IGitRepository
 
     private static Signature Now(string username, string email) => new(username, email, DateTimeOffset.Now);
 
-    private static Change ToChange(PatchEntryChanges entry) =>
-        new() { FileName = entry.Path, ChangeType = entry.Status, Diff = entry.Patch };
+    /// <summary>
+    /// Pending changes can be reverted; a commit's changes can't.
+    /// </summary>
+    private static Change ToChange(PatchEntryChanges entry, bool revertable) =>
+        new() { FileName = entry.Path, ChangeType = entry.Status, Diff = entry.Patch, ShouldShowRevertButton = revertable };
 
     private static CommitInfo ToCommitInfo(Commit commit) => new()
     {
