@@ -35,9 +35,7 @@ public class GitRepositoryManagerAdapterTests : IDisposable
         Assert.NotEmpty(reports);
         Assert.Equal("hello\n", Read(path, "README.md"));
 
-        var other = _repos.Clone("other");
-        TempRepos.Commit(other, "level.txt", "level 1\n", "Add level");
-        TempRepos.Push(other);
+        _repos.PushFromAnotherClone("level.txt", "level 1\n", "Add level");
 
         Assert.True(await manager.FetchChangesAsync(User, Token));
         var info = await manager.GetProjectInfoAsync();
@@ -149,15 +147,13 @@ public class GitRepositoryManagerAdapterTests : IDisposable
         Assert.Equal(["Sky", "Initial commit"], feature.Commits.Select(c => c.Message));
         Assert.Equal("blue sky\n", Read(path, "sky.txt"));
 
-        var other = _repos.Clone("other");
-        var othersWork = TempRepos.Commit(other, "level.txt", "level 1\n", "Add level");
-        TempRepos.Push(other);
+        var othersWork = _repos.PushFromAnotherClone("level.txt", "level 1\n", "Add level");
 
         Assert.True(await manager.RebaseAndMergeIntoMainAsync("feature/sky", User, Token, Email));
         using var origin = new Repository(_repos.Origin);
         var tip = origin.Branches["main"].Tip;
         Assert.Equal("Sky", tip.MessageShort);
-        Assert.Equal(othersWork.Sha, tip.Parents.Single().Sha);
+        Assert.Equal(othersWork, tip.Parents.Single().Sha);
         Assert.NotNull(tip["level.txt"]);
         Assert.Equal("feature/sky", (await manager.GetProjectInfoAsync()).CurrBranch);
         Assert.Equal("level 1\n", Read(path, "level.txt"));
@@ -201,9 +197,7 @@ public class GitRepositoryManagerAdapterTests : IDisposable
     {
         var path = _repos.Clone("mine");
         var manager = new GitRepositoryManagerAdapter(path);
-        var other = _repos.Clone("other");
-        TempRepos.Commit(other, "README.md", "theirs\n", "Their readme");
-        TempRepos.Push(other);
+        _repos.PushFromAnotherClone("README.md", "theirs\n", "Their readme");
         TempRepos.Commit(path, "README.md", "mine\n", "My readme");
         var originTip = OriginMainTip();
 
@@ -226,9 +220,7 @@ public class GitRepositoryManagerAdapterTests : IDisposable
         var manager = new GitRepositoryManagerAdapter(path);
         await manager.CreateAndCheckOutBranchAsync("feature/readme");
         var mine = TempRepos.Commit(path, "README.md", "mine\n", "My readme");
-        var other = _repos.Clone("other");
-        TempRepos.Commit(other, "README.md", "theirs\n", "Their readme");
-        TempRepos.Push(other);
+        _repos.PushFromAnotherClone("README.md", "theirs\n", "Their readme");
         var originTip = OriginMainTip();
 
         Assert.False(await manager.RebaseAndMergeIntoMainAsync("feature/readme", User, Token, Email));

@@ -79,9 +79,7 @@ public class MainWindowViewModelTests : IDisposable
     public async Task UpdateStatusAsync_ShowsAMergeInProgressInsteadOfTheChangeCount()
     {
         var path = _repos.Clone("game");
-        var other = _repos.Clone("other");
-        TempRepos.Commit(other, "README.md", "theirs\n", "Their readme");
-        TempRepos.Push(other);
+        _repos.PushFromAnotherClone("README.md", "theirs\n", "Their readme");
         TempRepos.Commit(path, "README.md", "mine\n", "My readme");
         var viewModel = ViewModelFor(path);
         await viewModel.InitializeAsync();

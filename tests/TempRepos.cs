@@ -42,10 +42,16 @@ public sealed class TempRepos : IDisposable
         return repo.Commit(message, Someone, Someone);
     }
 
-    public static void Push(string repoPath, string branch = "main")
+    /// <summary>
+    /// Someone else's work: a commit on main in another clone, pushed to origin. Gives its sha.
+    /// </summary>
+    public string PushFromAnotherClone(string file, string content, string message)
     {
-        using var repo = new Repository(repoPath);
-        repo.Network.Push(repo.Network.Remotes["origin"], $"refs/heads/{branch}");
+        var other = Clone("other");
+        var sha = Commit(other, file, content, message).Sha;
+        using var repo = new Repository(other);
+        repo.Network.Push(repo.Network.Remotes["origin"], "refs/heads/main");
+        return sha;
     }
 
     public void Dispose() => Directory.Delete(Root, true);
