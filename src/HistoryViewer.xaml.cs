@@ -478,7 +478,8 @@ public partial class HistoryViewer : Window
 
         // Initialize Y position for the first commit
         double commitY = y;
-        var firstCommit = true;
+        // Main is drawn newest first, a feature branch (direction 1) oldest first
+        var newestCommit = direction == 0 ? branch.Commits.FirstOrDefault() : branch.Commits.LastOrDefault();
 
         // Draw each commit dot vertically
         foreach (var commit in branch.Commits)
@@ -487,7 +488,7 @@ public partial class HistoryViewer : Window
             int size = commit.IsMergeCommit || commit.ParentShas?.Count > 1 ? SizeMergeCommitPoint : SizeCommitPoint;
 
             // Create commit dot
-            var commitEllipse = CreateCommitEllipse(commit, size, firstCommit);
+            var commitEllipse = CreateCommitEllipse(commit, size, commit == newestCommit);
 
             // Position commit dot
             Canvas.SetLeft(commitEllipse, x - (commitEllipse.Width / 2));
@@ -506,12 +507,11 @@ public partial class HistoryViewer : Window
             // Track commit dots for merges
             _commitEllipses[commit.CommitSha] = commitEllipse;
 
-            AddCommitDetails(canvas, commit, x + 15, commitY - 2, firstCommit);
+            AddCommitDetails(canvas, commit, x + 15, commitY - 2, commit == newestCommit);
 
             _commitHeights[commit.CommitSha] = commitY;
 
             commitY = direction == 0 ? commitY + commitSpacing : commitY - commitSpacing;
-            firstCommit = false;
         }
 
         AddBranchLabel(canvas, branch, x, commitY);
@@ -971,8 +971,9 @@ public partial class HistoryViewer : Window
 
             if (targetCommitPoint != null)
             {
-                // Snap the indicator to the commit point and perform rebase operation
-                if (_activeCommitTarget?.Tag.Equals(targetCommitPoint.Tag) == true) {
+                // A drop back on the main commit the branch forks from today (the start of its
+                // divergence line, saved on mouse-down) resets the indicator; any other commit is rebased onto
+                if (_activeLineOrigStartPos is Point forkPoint && GetCommitPointAtPosition(forkPoint)?.Tag.Equals(targetCommitPoint.Tag) == true) {
                     ResetDivergenceIndicator(indicator);
                 }
                 else

@@ -125,12 +125,25 @@ public class GitRepositoryManagerAdapterTests : IDisposable
     [Fact]
     public async Task WorkOnFeature_CreatesAndChecksOutTheBranch_AndSwitchesBackToAnExistingOne()
     {
-        var manager = new GitRepositoryManagerAdapter(_repos.Clone("mine"));
+        var path = _repos.Clone("mine");
+        var manager = new GitRepositoryManagerAdapter(path);
 
         Assert.True(await manager.CreateAndCheckOutBranchAsync("feature/sky"));
         Assert.Equal("feature/sky", (await manager.GetProjectInfoAsync()).CurrBranch);
         Assert.True(await manager.CreateAndCheckOutBranchAsync("main"));
         Assert.Equal("main", (await manager.GetProjectInfoAsync()).CurrBranch);
+
+        // A teammate's branch, known here only as origin/feature/x, is checked out as a local branch tracking it.
+        var other = _repos.Clone("other");
+        TempRepos.Commit(other, "x.txt", "x\n", "Teammate's work");
+        using (var otherRepo = new Repository(other))
+            otherRepo.Network.Push(otherRepo.Network.Remotes["origin"], "refs/heads/main:refs/heads/feature/x");
+        Assert.True(await manager.FetchChangesAsync(User, Token));
+        Assert.True(await manager.CreateAndCheckOutBranchAsync("origin/feature/x"));
+        using var repo = new Repository(path);
+        Assert.False(repo.Info.IsHeadDetached);
+        Assert.Equal("feature/x", repo.Head.FriendlyName);
+        Assert.Equal("origin/feature/x", repo.Head.TrackedBranch?.FriendlyName);
     }
 
     [Fact]

@@ -82,7 +82,15 @@ public class GitRepositoryManagerAdapter(string repositoryPath) : IGitRepository
 
     public Task<bool> CreateAndCheckOutBranchAsync(string branchName) => Try(repo =>
     {
-        Commands.Checkout(repo, repo.Branches[branchName] ?? repo.CreateBranch(branchName));
+        var branch = repo.Branches[branchName];
+        if (branch is { IsRemote: true })
+        {
+            var remoteBranch = branch;
+            var localName = remoteBranch.FriendlyName[(remoteBranch.RemoteName.Length + 1)..];
+            branch = repo.Branches[localName]
+                ?? repo.Branches.Update(repo.CreateBranch(localName, remoteBranch.Tip), b => b.TrackedBranch = remoteBranch.CanonicalName);
+        }
+        Commands.Checkout(repo, branch ?? repo.CreateBranch(branchName));
         return true;
     });
 

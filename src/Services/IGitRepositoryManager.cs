@@ -29,7 +29,8 @@ public interface IGitRepositoryManager
     Task<bool> PushBranchAsync(string branchName, string username, string token);
     Task<bool> PushChangesAsync(string branchName, string username, string token);
     /// <summary>
-    /// Checks the branch out, creating it from HEAD when it doesn't exist.
+    /// Checks the branch out, creating it from HEAD when it doesn't exist. A remote-tracking branch's
+    /// name checks out the local branch of the same name, created from it and tracking it when missing.
     /// </summary>
     Task<bool> CreateAndCheckOutBranchAsync(string branchName);
     Task<List<CommitInfo>> GetCommitHistory();
