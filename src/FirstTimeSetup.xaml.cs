@@ -374,12 +374,15 @@ namespace GitHammer
                     txtBaseUrl.Text = txtBaseUrl.Text.IndexOf("https", StringComparison.CurrentCultureIgnoreCase) >= 0 ? txtBaseUrl.Text : "https://" + txtBaseUrl.Text;
                     if (SelectedAccountType.IndexOf("GitLab", StringComparison.CurrentCultureIgnoreCase) >= 0)
                     {
-                        var results = await FetchGitLabProjects(token, txtBaseUrl.Text);
+                        // Only a self-hosted server takes its base URL from the box; GitLab.com uses the default
+                        var results = SelectedAccountType.Equals("GitLab Self Hosted", StringComparison.CurrentCultureIgnoreCase)
+                            ? await FetchGitLabProjects(token, txtBaseUrl.Text)
+                            : await FetchGitLabProjects(token);
                         cmbRepo.ItemsSource = results;
                     }
                     else
                     {
-                        var results = await FetchGitHubRepositories(token, txtBaseUrl.Text);
+                        var results = await FetchGitHubRepositories(token);
                         cmbRepo.ItemsSource = results;
                     }
 
@@ -824,12 +827,15 @@ namespace GitHammer
             txtBaseUrl.Text = txtBaseUrl.Text.IndexOf("https", StringComparison.CurrentCultureIgnoreCase) >= 0 ? txtBaseUrl.Text : "https://" + txtBaseUrl.Text;
             if (SelectedAccountType.IndexOf("GitLab", StringComparison.CurrentCultureIgnoreCase) >= 0)
             {
-                var results = await FetchGitLabProjects(token, txtBaseUrl.Text);
+                // Only a self-hosted server takes its base URL from the box; GitLab.com uses the default
+                var results = SelectedAccountType.Equals("GitLab Self Hosted", StringComparison.CurrentCultureIgnoreCase)
+                    ? await FetchGitLabProjects(token, txtBaseUrl.Text)
+                    : await FetchGitLabProjects(token);
                 Application.Current.Dispatcher.Invoke(() => cmbRepo.ItemsSource = results);
             }
             else
             {
-                var results = await FetchGitHubRepositories(token, txtBaseUrl.Text);
+                var results = await FetchGitHubRepositories(token);
                 Application.Current.Dispatcher.Invoke(() => cmbRepo.ItemsSource = results);
             }
         }

@@ -109,7 +109,7 @@ namespace GitHammer
         private TabItem AddOrLoadRepoTab(RepoAccountMap repoAccountMap)
         {
             // New Repo Tab
-            int newRepoIndex = RepoTabControl.Items.Count > 0 ? RepoTabControl.Items.Count : 1;
+            int newRepoIndex = repoTabCounter;
             TabItem newRepoTab = new TabItem
             {
                 Header = $"Repo {newRepoIndex}",
@@ -159,8 +159,8 @@ namespace GitHammer
             repoPanel.Children.Add(repoPathPanel);
             newRepoTab.Content = repoPanel;
 
-            // Inserting at newRepoIndex - 1 puts the new tab just before the "+" tab, which keeps
-            // "+" last. While loading, the list is still empty of "+", so this equals appending.
+            // newRepoIndex - 1 repo tabs exist, so inserting there puts the new tab just before the
+            // "+" tab, which keeps "+" last. While loading, "+" isn't there yet, so this appends.
             RepoTabControl.Items.Insert(newRepoIndex - 1, newRepoTab);
             // CollectRepoMappings scans tab names "TabRepo1" through "TabRepo{repoTabCounter}".
             // The counter starts at 1 and is bumped for every tab added, so the upper bound is

@@ -14,6 +14,7 @@ public class LanguageTests
         {
             LanguageUtil.SetLanguage(code);
             Assert.NotEqual(english, Resource.No_pending_changes);
+            Assert.Equal(code, Settings.Language);
         }
 
         LanguageUtil.SetLanguage("en");

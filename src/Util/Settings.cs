@@ -10,7 +10,7 @@ public static class Settings
     public static UserSettings? UserSettings { get; set; }
 
     /// <summary>
-    /// The language picked while no settings exist yet; a new UserSettings starts with it.
+    /// The language in use, recorded by LanguageUtil.SetLanguage; settings saved from the setup windows keep it.
     /// </summary>
     public static string? Language { get; set; }
 }
