@@ -53,7 +53,8 @@ public class SharedSettingsTests : IDisposable
         Assert.Contains(conflicts, c => c.MineContent.Split("<<<<<<< HEAD").Length > 2);
         foreach (var conflict in conflicts)
         {
-            Assert.StartsWith(_folder, conflict.FilePath);
+            Assert.StartsWith(Path.Combine(_folder, "MockConflicts"), conflict.FilePath);
+            Assert.Equal(conflict.MineContent.ReplaceLineEndings(), conflict.MineContent);
             Assert.Equal(conflict.MineContent, File.ReadAllText(conflict.FilePath));
             Assert.Contains(">>>>>>>", conflict.TheirsContent);
             Assert.False(string.IsNullOrWhiteSpace(conflict.TheirCommitAuthor));

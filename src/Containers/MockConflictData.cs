@@ -5,8 +5,8 @@ namespace GitHammer.Containers;
 
 /// <summary>
 /// Mock conflicts for MainWindow's "Test Merge Resolver" button. Each file is written, in git's
-/// conflict-marker form, into the configured repository's work tree, where the resolver screens
-/// read, rewrite and stage it.
+/// conflict-marker form with Environment.NewLine line endings, into a MockConflicts folder of the
+/// configured repository's work tree, where the resolver screens read, rewrite and stage it.
 /// </summary>
 public static class MockConflictData
 {
@@ -16,7 +16,7 @@ public static class MockConflictData
 
         return
         [
-            Write(repoPath, Path.Combine("Assets", "Scripts", "PlayerController.cs"),
+            Write(repoPath, "PlayerController.cs",
                 """
                 public class PlayerController : MonoBehaviour
                 {
@@ -39,7 +39,7 @@ public static class MockConflictData
                 }
                 """,
                 "Anna", "Make the player faster and let it jump"),
-            Write(repoPath, Path.Combine("Assets", "Settings", "GameConfig.json"),
+            Write(repoPath, "GameConfig.json",
                 """
                 {
                   "title": "My Game",
@@ -55,9 +55,10 @@ public static class MockConflictData
         ];
     }
 
-    private static ConflictData Write(string repoPath, string relativePath, string content, string author, string message)
+    private static ConflictData Write(string repoPath, string fileName, string content, string author, string message)
     {
-        var filePath = Path.Combine(repoPath, relativePath);
+        var filePath = Path.Combine(repoPath, "MockConflicts", fileName);
+        content = content.ReplaceLineEndings();
         Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
         File.WriteAllText(filePath, content);
 

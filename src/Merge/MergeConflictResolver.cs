@@ -524,6 +524,16 @@ namespace GitHammer.Merge
                 }
             }
 
+            // Each file's resolved text goes to disk and is staged, as Screen2's SaveResolvedContent does.
+            using (var repo = new LibGit2Sharp.Repository(Util.Settings.UserSettings?.GetRepoPath()))
+            {
+                foreach (var conflict in Conflicts)
+                {
+                    System.IO.File.WriteAllText(conflict.FilePath, _resolvedContent[conflict]);
+                    LibGit2Sharp.Commands.Stage(repo, conflict.FilePath);
+                }
+            }
+
             // Set before closing, so callers reading the property after ShowDialog see the
             // outcome.
             AreConflictsResolved = true;

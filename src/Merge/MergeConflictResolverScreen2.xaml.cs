@@ -144,6 +144,7 @@ namespace GitHammer.Merge
                 storyboard.Begin();
 
                 IsConflictResolved = true;
+                DialogResult = true;
 
                 Close(); // All conflicts resolved
             }
@@ -415,11 +416,7 @@ namespace GitHammer.Merge
             var resolvedContent = GetFinalContentWithMergeMarkersReplaced(current.OriginalConflict, _isMyChangesSelected, _isTheirChangesSelected);
             ConflictData.MineContent = ConflictData.MineContent.Replace(current.OriginalConflict, resolvedContent);
 
-
-            var resolvedLines = useMine ? GetLinesAsString(current.MineLines) : String.Empty;
-            resolvedLines += useTheirs ? GetLinesAsString(current.TheirsLines) : String.Empty;
-
-            SaveResolvedContent(resolvedLines, current);
+            SaveResolvedContent(resolvedContent, current);
 
             // Move to the next conflict block
             _currentConflictIndex++;
