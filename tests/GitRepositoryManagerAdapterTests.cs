@@ -134,10 +134,7 @@ public class GitRepositoryManagerAdapterTests : IDisposable
         Assert.Equal("main", (await manager.GetProjectInfoAsync()).CurrBranch);
 
         // A teammate's branch, known here only as origin/feature/x, is checked out as a local branch tracking it.
-        var other = _repos.Clone("other");
-        TempRepos.Commit(other, "x.txt", "x\n", "Teammate's work");
-        using (var otherRepo = new Repository(other))
-            otherRepo.Network.Push(otherRepo.Network.Remotes["origin"], "refs/heads/main:refs/heads/feature/x");
+        _repos.PushFromAnotherClone("x.txt", "x\n", "Teammate's work", "feature/x");
         Assert.True(await manager.FetchChangesAsync(User, Token));
         Assert.True(await manager.CreateAndCheckOutBranchAsync("origin/feature/x"));
         using var repo = new Repository(path);

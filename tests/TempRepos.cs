@@ -43,14 +43,15 @@ public sealed class TempRepos : IDisposable
     }
 
     /// <summary>
-    /// Someone else's work: a commit on main in another clone, pushed to origin. Gives its sha.
+    /// Someone else's work: a commit on main in another clone, pushed to origin's branch (main
+    /// unless named). Gives its sha.
     /// </summary>
-    public string PushFromAnotherClone(string file, string content, string message)
+    public string PushFromAnotherClone(string file, string content, string message, string branch = "main")
     {
         var other = Clone("other");
         var sha = Commit(other, file, content, message).Sha;
         using var repo = new Repository(other);
-        repo.Network.Push(repo.Network.Remotes["origin"], "refs/heads/main");
+        repo.Network.Push(repo.Network.Remotes["origin"], $"refs/heads/main:refs/heads/{branch}");
         return sha;
     }
 

@@ -404,11 +404,6 @@ namespace GitHammer.Merge
             return conflictBlocks;
         }
 
-        private string GetLinesAsString(List<Line> lines)
-        {
-            return string.Join(Environment.NewLine, lines.Select(line => line.Text));
-        }
-
         private void ResolveAndAdvance(bool useMine, bool useTheirs)
         {
             var current = _conflictBlocks[_currentConflictIndex];
