@@ -174,7 +174,7 @@ namespace GitHammer
                 return;
             }
 
-            txtBaseUrl.Text = txtBaseUrl.Text.StartsWith("https://", StringComparison.CurrentCultureIgnoreCase)
+            txtBaseUrl.Text = txtBaseUrl.Text.Length == 0 || txtBaseUrl.Text.Contains("://")
                 ? txtBaseUrl.Text
                 : "https://" + txtBaseUrl.Text;
 
@@ -369,9 +369,8 @@ namespace GitHammer
                 if (setupWizard.SelectedIndex == 3)
                 {
                     var token = txtGitToken.Password;
-                    // Text already containing "https" anywhere is left as is; otherwise the scheme
-                    // is prefixed.
-                    txtBaseUrl.Text = txtBaseUrl.Text.IndexOf("https", StringComparison.CurrentCultureIgnoreCase) >= 0 ? txtBaseUrl.Text : "https://" + txtBaseUrl.Text;
+                    // Text already carrying a scheme is left as is; otherwise https is prefixed.
+                    txtBaseUrl.Text = txtBaseUrl.Text.Contains("://") ? txtBaseUrl.Text : "https://" + txtBaseUrl.Text;
                     if (SelectedAccountType.IndexOf("GitLab", StringComparison.CurrentCultureIgnoreCase) >= 0)
                     {
                         // Only a self-hosted server takes its base URL from the box; GitLab.com uses the default
@@ -787,7 +786,7 @@ namespace GitHammer
 
         /// <summary>
         /// Opens the sign-up page for the chosen service. For self-hosted, a base URL is required
-        /// first and gets the https prefix before use.
+        /// first and gets the https prefix before use when it has no scheme.
         /// </summary>
         private void OnGitAccountNo(object sender, RoutedEventArgs e)
         {
@@ -799,7 +798,7 @@ namespace GitHammer
                     return;
                 }
 
-                txtBaseUrl.Text = txtBaseUrl.Text.IndexOf("https", StringComparison.CurrentCultureIgnoreCase) >= 0
+                txtBaseUrl.Text = txtBaseUrl.Text.Contains("://")
                     ? txtBaseUrl.Text
                     : "https://" + txtBaseUrl.Text;
             }
@@ -824,7 +823,7 @@ namespace GitHammer
         private async void BtnUpdateRemoteRepo_OnClick(object sender, RoutedEventArgs e)
         {
             var token = txtGitToken.Password;
-            txtBaseUrl.Text = txtBaseUrl.Text.IndexOf("https", StringComparison.CurrentCultureIgnoreCase) >= 0 ? txtBaseUrl.Text : "https://" + txtBaseUrl.Text;
+            txtBaseUrl.Text = txtBaseUrl.Text.Contains("://") ? txtBaseUrl.Text : "https://" + txtBaseUrl.Text;
             if (SelectedAccountType.IndexOf("GitLab", StringComparison.CurrentCultureIgnoreCase) >= 0)
             {
                 // Only a self-hosted server takes its base URL from the box; GitLab.com uses the default

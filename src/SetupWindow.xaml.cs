@@ -26,8 +26,7 @@ namespace GitHammer
         {
             Helpers.UserSettings savedSettings = UserSettings.Load();
 
-            // With no saved settings, none of the controls, repo tabs, "+" tab or accounts are
-            // built.
+            // With no saved settings, only the repo tabs, "+" tab and a blank account are built.
             if (savedSettings != null)
             {
                 if (!string.IsNullOrWhiteSpace(savedSettings.ExpertiseLevel))
@@ -49,12 +48,12 @@ namespace GitHammer
                 txtGlobalUnityEnginePath.Text = savedSettings.UnityEnginePath;
                 txtGlobalUnityHubPath.Text = savedSettings.UnityHubInstallationPath;
                 txtGlobalYamlMergeToolPath.Text = savedSettings.UnityYamlMergerPath;
-                // Repo tabs must exist before AddPlusTab, so that "+" ends up last and the index
-                // arithmetic in AddOrLoadRepoTab starts from 1.
-                LoadRepos();
-                AddPlusTab();
-                LoadAccounts();
             }
+            // Repo tabs must exist before AddPlusTab, so that "+" ends up last and the index
+            // arithmetic in AddOrLoadRepoTab starts from 1.
+            LoadRepos();
+            AddPlusTab();
+            LoadAccounts();
         }
 
         private void DragWindow(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -97,12 +96,12 @@ namespace GitHammer
 
         private void RepoTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Selecting the last tab, which is the "+" tab, adds a new repo tab in front of it.
-            // This also fires while the tab list is being built, including when the first item is
-            // added to an empty control.
-            if (RepoTabControl.SelectedIndex == RepoTabControl.Items.Count - 1)
+            // Selecting the "+" tab adds a new repo tab in front of it and selects that, so "+"
+            // doesn't stay selected. This also fires while the tab list is being built, when the
+            // first repo tab is added to an empty control; that selection adds nothing.
+            if (RepoTabControl.SelectedItem is TabItem { Header: "+" })
             {
-                AddOrLoadRepoTab(null);
+                RepoTabControl.SelectedItem = AddOrLoadRepoTab(null);
             }
         }
 
@@ -220,6 +219,11 @@ namespace GitHammer
                 {
                     comboBox.Items.Add(account.Name);
                 }
+            }
+            // Accounts added in this window but not saved yet
+            foreach (var account in CollectAccountDetails().Where(a => !comboBox.Items.Contains(a.Name)))
+            {
+                comboBox.Items.Add(account.Name);
             }
         }
 

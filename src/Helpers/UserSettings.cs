@@ -137,8 +137,8 @@ public class UserSettings
                     GitToken = settings.GitToken, AccountType = "GitLab Self Hosted"
                 };
                 settings.Accounts = new List<UserAccount> { newAcc };
-                // Only the token is cleared. The old Username is kept, so this migration runs
-                // again on every load and keeps replacing Accounts.
+                // The old Username and token are cleared, so this migration runs only once.
+                settings.Username = string.Empty;
                 settings.GitToken = string.Empty;
 
                 if (!string.IsNullOrWhiteSpace(settings?.UnityProjectPath))
