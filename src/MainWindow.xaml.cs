@@ -362,6 +362,9 @@ namespace GitHammer
             var repositoryManager = _viewModel.GetType()
                 .GetField("_currentRepositoryManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 ?.GetValue(_viewModel) as IGitRepositoryManager;
+            // No repository is open yet (its folder is missing), so there is no history to show.
+            if (repositoryManager == null)
+                return;
 
             // Beginners get CommitHistoryWindow. Other levels get HistoryViewer, which is drawn
             // only after the branch data arrives.
@@ -390,7 +393,7 @@ namespace GitHammer
             }
         }
 
-        private void ViewModel_CreateBranchRequested(object sender, EventArgs e)
+        private async void ViewModel_CreateBranchRequested(object sender, EventArgs e)
         {
             var inputWindow = new BranchName();
 
@@ -407,9 +410,11 @@ namespace GitHammer
                 string branchName = inputWindow.BranchNameResult;
                 var activeAccount = _userSettingsService.GetActiveAccount();
 
-                _ = repositoryManager.FetchChangesAsync(activeAccount.Username, activeAccount.GetDecryptedToken());
-                _ = repositoryManager.PullChangesAsync("main", activeAccount.Username, activeAccount.GetDecryptedToken(), activeAccount.Email);
-                _ = repositoryManager.CreateAndCheckOutBranchAsync(branchName);
+                // Awaited in order, so the branch starts from the pulled main and the interval is
+                // set back only after all three are done.
+                await repositoryManager.FetchChangesAsync(activeAccount.Username, activeAccount.GetDecryptedToken());
+                await repositoryManager.PullChangesAsync("main", activeAccount.Username, activeAccount.GetDecryptedToken(), activeAccount.Email);
+                await repositoryManager.CreateAndCheckOutBranchAsync(branchName);
 
                 _timerService.SetInterval(TimeSpan.Zero);
             }

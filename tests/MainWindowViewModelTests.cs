@@ -62,6 +62,22 @@ public class MainWindowViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task SwitchRepositoryAsync_ToAMissingFolder_LetsGoOfThePreviousRepository()
+    {
+        var game = _repos.Clone("game");
+        var missing = Path.Combine(_repos.Root, "not-cloned-yet");
+        var viewModel = ViewModelFor(game, missing);
+        await viewModel.InitializeAsync();
+
+        await viewModel.SwitchRepositoryAsync(missing);
+        File.WriteAllText(Path.Combine(game, "README.md"), "changed\n");
+        await viewModel.UpdateStatusAsync();
+
+        Assert.False(viewModel.IsSubmitEnabled);
+        Assert.NotEqual("1 Pending change", viewModel.StatusText);
+    }
+
+    [Fact]
     public async Task InitializeAsync_WithIncompleteSettings_LeavesTheRepositoryAlone()
     {
         var path = _repos.Clone("game");

@@ -31,7 +31,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
     private IGitRepositoryManager? _currentRepositoryManager;
     /// <summary>
     /// This gates UpdateStatusAsync. It is set only after a successful fetch and info read in
-    /// InitializeAsync, and it is never reset here.
+    /// InitializeAsync, and reset there when the repository folder is missing.
     /// </summary>
     private bool _hasBeenInitialized;
     private const string VersionPostFix = " (alpha 2)";
@@ -125,10 +125,15 @@ public class MainWindowViewModel : INotifyPropertyChanged
         try
         {
             var repoPath = _userSettingsService.GetRepoPath();
-            // A blank or missing path returns without a dialog, and _hasBeenInitialized is left
-            // unchanged.
+            // A blank or missing path returns without a dialog, and the previous repository is
+            // let go so status, submit and finish don't act on it.
             if (string.IsNullOrWhiteSpace(repoPath) || !Directory.Exists(repoPath))
+            {
+                _currentRepositoryManager = null;
+                _hasBeenInitialized = false;
+                UpdateUIForInvalidSettings();
                 return;
+            }
 
             _currentRepositoryManager = GetOrCreateRepositoryManager(repoPath);
             var account = _userSettingsService.GetActiveAccount();
@@ -412,79 +417,86 @@ public class MainWindowViewModel : INotifyPropertyChanged
     public async Task FinishFeatureAsync()
     {
         _soundService.PlayClickBtnSfx();
-        var changes = await _currentRepositoryManager!.GetChangesAsync();
-        // Any pending change blocks finishing; the count is shown to the user.
-        if (changes.Count > 0)
-        {
-            await _dialogService.ShowErrorAsync(
-                string.Format(Resource.You_still_have_X_items_to_submit_or_revert, changes.Count));
-            return;
-        }
-
-        var info = await _currentRepositoryManager.GetProjectInfoAsync();
-        var currBranchName = info.CurrBranch;
-        
-        var branches = await _currentRepositoryManager.GetBranchesWithDetailedCommitsAsync();
-        // The main branch is looked up by its remote-tracking name "origin/main", while the
-        // current branch is looked up by its local name. Both matches ignore case. If either is
-        // missing, the method stops before any Git change.
-        var mainBranch = branches.FirstOrDefault(b => b.Name.Equals("origin/main", StringComparison.OrdinalIgnoreCase));
-        var currentBranch = branches.FirstOrDefault(b => b.Name.Equals(currBranchName, StringComparison.OrdinalIgnoreCase));
-
-        if (mainBranch == null || currentBranch == null)
-        {
-            await _dialogService.ShowErrorAsync(Resource.Could_not_find_required_branches);
-            return;
-        }
-
-        // A commit counts as new when its SHA is not on origin/main. For example, main holds A and
-        // B and the feature holds A, B, C and D, so the count is 2 and the squash prompt appears.
-        // The HashSet keeps each lookup constant time.
-        var mainBranchCommitSHAs = new HashSet<string>(mainBranch.Commits.Select(c => c.CommitSha));
-        var newCommitsCount = currentBranch.Commits.Count(commit => !mainBranchCommitSHAs.Contains(commit.CommitSha));
-
-        // With no commits beyond origin/main there is nothing to merge back.
-        if (newCommitsCount == 0)
-        {
-            await _dialogService.ShowErrorAsync(Resource.No_Work_has_been_submitted_yet);
-            return;
-        }
-
         try
         {
-            _soundService.PlayElevatorMusic();
-            Mouse.OverrideCursor = Cursors.Wait;
-            var account = _userSettingsService.GetActiveAccount();
-            // Squashing happens only with two or more new commits; a single commit is merged as it
-            // is. A blank squash message skips the squash, but the merge below still runs.
-            if (newCommitsCount >= 2)
+            var changes = await _currentRepositoryManager!.GetChangesAsync();
+            // Any pending change blocks finishing; the count is shown to the user.
+            if (changes.Count > 0)
             {
-                var squashMessage = await _dialogService.ShowInputDialogAsync(
-                    Resource.Enter_squash_message,
-                    Resource.Squash_Commits);
-
-                if (!string.IsNullOrWhiteSpace(squashMessage))
-                {
-                    await _currentRepositoryManager.SquashAllCommitsAsync(
-                        currBranchName,
-                        squashMessage,
-                        new Signature(new Identity(account.Username, account.Email), DateTimeOffset.Now));
-                }
+                await _dialogService.ShowErrorAsync(
+                    string.Format(Resource.You_still_have_X_items_to_submit_or_revert, changes.Count));
+                return;
             }
 
-            var success = await _currentRepositoryManager.RebaseAndMergeIntoMainAsync(
-                currBranchName,
-                account.Username,
-                account.GetDecryptedToken(),
-                account.Email);
+            var info = await _currentRepositoryManager.GetProjectInfoAsync();
+            var currBranchName = info.CurrBranch;
+        
+            var branches = await _currentRepositoryManager.GetBranchesWithDetailedCommitsAsync();
+            // The main branch is looked up by its remote-tracking name "origin/main", while the
+            // current branch is looked up by its local name. Both matches ignore case. If either is
+            // missing, the method stops before any Git change.
+            var mainBranch = branches.FirstOrDefault(b => b.Name.Equals("origin/main", StringComparison.OrdinalIgnoreCase));
+            var currentBranch = branches.FirstOrDefault(b => b.Name.Equals(currBranchName, StringComparison.OrdinalIgnoreCase));
 
-            await _dialogService.ShowMessageAsync(
-                success ? Resource.Feature_back_into_main : Resource.Error__There_was_an_error_getting_the_feature_back_into_main);
+            if (mainBranch == null || currentBranch == null)
+            {
+                await _dialogService.ShowErrorAsync(Resource.Could_not_find_required_branches);
+                return;
+            }
+
+            // A commit counts as new when its SHA is not on origin/main. For example, main holds A and
+            // B and the feature holds A, B, C and D, so the count is 2 and the squash prompt appears.
+            // The HashSet keeps each lookup constant time.
+            var mainBranchCommitSHAs = new HashSet<string>(mainBranch.Commits.Select(c => c.CommitSha));
+            var newCommitsCount = currentBranch.Commits.Count(commit => !mainBranchCommitSHAs.Contains(commit.CommitSha));
+
+            // With no commits beyond origin/main there is nothing to merge back.
+            if (newCommitsCount == 0)
+            {
+                await _dialogService.ShowErrorAsync(Resource.No_Work_has_been_submitted_yet);
+                return;
+            }
+
+            try
+            {
+                _soundService.PlayElevatorMusic();
+                Mouse.OverrideCursor = Cursors.Wait;
+                var account = _userSettingsService.GetActiveAccount();
+                // Squashing happens only with two or more new commits; a single commit is merged as it
+                // is. A blank squash message skips the squash, but the merge below still runs.
+                if (newCommitsCount >= 2)
+                {
+                    var squashMessage = await _dialogService.ShowInputDialogAsync(
+                        Resource.Enter_squash_message,
+                        Resource.Squash_Commits);
+
+                    if (!string.IsNullOrWhiteSpace(squashMessage))
+                    {
+                        await _currentRepositoryManager.SquashAllCommitsAsync(
+                            currBranchName,
+                            squashMessage,
+                            new Signature(new Identity(account.Username, account.Email), DateTimeOffset.Now));
+                    }
+                }
+
+                var success = await _currentRepositoryManager.RebaseAndMergeIntoMainAsync(
+                    currBranchName,
+                    account.Username,
+                    account.GetDecryptedToken(),
+                    account.Email);
+
+                await _dialogService.ShowMessageAsync(
+                    success ? Resource.Feature_back_into_main : Resource.Error__There_was_an_error_getting_the_feature_back_into_main);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+                _soundService.StopElevatorMusic();
+            }
         }
-        finally
+        catch (Exception ex)
         {
-            Mouse.OverrideCursor = null;
-            _soundService.StopElevatorMusic();
+            await _dialogService.ShowErrorAsync(Resource.Error__There_was_an_error_getting_the_feature_back_into_main + " " + ex.Message);
         }
     }
 
@@ -586,14 +598,18 @@ public class MainWindowViewModel : INotifyPropertyChanged
                 {
                     // The cast to double keeps the division from being integer division. For
                     // example, 250 of 1000 reports 25.0.
-                    _currentRepositoryManager.CloneProgressChanged += (_, e) => 
+                    EventHandler<CloneProgressEventArgs> onProgress = (_, e) => 
                         progress.Report(((double)e.Progress / e.Total) * 100);
+                    _currentRepositoryManager.CloneProgressChanged += onProgress;
 
-                    return await _currentRepositoryManager.CloneRepositoryAsync(
+                    var cloned = await _currentRepositoryManager.CloneRepositoryAsync(
                         repositoryUrl,
                         selectedRepository,
                         account.Username,
                         account.GetDecryptedToken());
+                    // Removed again, so a later clone with the same cached manager reports once
+                    _currentRepositoryManager.CloneProgressChanged -= onProgress;
+                    return cloned;
                 });
 
             // Only a positive result counts as success.
