@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -33,12 +34,17 @@ namespace GitHammer
 
             msgBox.Title = title;
             
+            Exception? error = null;
             // The action runs off the UI thread, so it must not touch controls directly.
             Task.Run(() =>
             {
                 try
                 {
                     action();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
                 }
                 finally
                 {
@@ -48,6 +54,9 @@ namespace GitHammer
             });
 
             msgBox.ShowDialog();
+            // The action's exception is thrown on to the caller once the box has closed.
+            if (error != null)
+                ExceptionDispatchInfo.Throw(error);
         }
     }
 }

@@ -30,6 +30,7 @@ public partial class HistoryViewer : Window
     private Ellipse? _highlightedCommit;
     private Border? _currentlyAnimatedBorder;
     private DateTime _lastClickTime = DateTime.MinValue;
+    private object? _lastClickedLabel;
     private bool _isResizing;
     private Point _initialMousePosition;
 
@@ -600,20 +601,21 @@ public partial class HistoryViewer : Window
         canvas.Children.Add(branchLabel);
     }
 
-    private void BranchLabel_MouseDown(object sender, MouseButtonEventArgs e)
+    private async void BranchLabel_MouseDown(object sender, MouseButtonEventArgs e)
     {
-        // A double click is detected by hand: two MouseDown events within 500 ms on any branch
-        // label count as one, even when the labels are different.
-        if ((DateTime.Now - _lastClickTime).TotalMilliseconds <= 500)
+        // A double click is detected by hand: two MouseDown events within 500 ms on the same
+        // branch label count as one.
+        if ((DateTime.Now - _lastClickTime).TotalMilliseconds <= 500 && sender == _lastClickedLabel)
         {
             // It's a double click
             // Perform actions: checkout the branch
-            CheckOutBranch((string)((TextBlock)sender).Tag);
+            await CheckOutBranch((string)((TextBlock)sender).Tag);
 
             // Redraw the canvas
-            DrawCommitGraph(historyCanvas, _gitRepositoryManager.GetBranchesWithDetailedCommitsAsync().Result);
+            DrawCommitGraph(historyCanvas, await _gitRepositoryManager.GetBranchesWithDetailedCommitsAsync());
         }
         _lastClickTime = DateTime.Now;
+        _lastClickedLabel = sender;
     }
 
     /// <summary>
@@ -1251,10 +1253,9 @@ public partial class HistoryViewer : Window
     private async void PerformRebaseOperation(string branch, string targetCommitPoint)
     {
         var loggedInAccount = UserSettings.GetActiveAccount();
-        // .Result blocks the UI thread for the whole rebase. The main branch name is fixed to
-        // "main".
-        var result = _gitRepositoryManager.RebaseOntoMain(branch, loggedInAccount.Username, loggedInAccount.GetDecryptedToken(),
-            loggedInAccount.Email, "main", targetCommitPoint).Result;
+        // The main branch name is fixed to "main".
+        var result = await _gitRepositoryManager.RebaseOntoMain(branch, loggedInAccount.Username, loggedInAccount.GetDecryptedToken(),
+            loggedInAccount.Email, "main", targetCommitPoint);
 
         if (result)
         {
@@ -1263,18 +1264,17 @@ public partial class HistoryViewer : Window
         }
     }
 
-    private async void CheckOutBranch(string branch)
+    private async Task CheckOutBranch(string branch)
     {
         var loggedInAccount = UserSettings.GetActiveAccount();
-        await _gitRepositoryManager.FetchChangesAsync(loggedInAccount.Username, UserSettings.GetDecryptedToken());
-        await _gitRepositoryManager.PullChangesAsync("main", loggedInAccount.Username, UserSettings.GetDecryptedToken(), loggedInAccount.Email);
-        // .Result blocks here. Any pending change stops the checkout after fetch and pull have
-        // already run.
-        if (_gitRepositoryManager.GetChangesAsync().Result.Any())
+        // Any pending change stops the checkout before fetch and pull touch the tree.
+        if ((await _gitRepositoryManager.GetChangesAsync()).Any())
         {
             DarkMessageBox.Show("Please commit or push all changes before moving to a new branch", "");
             return;
         }
+        await _gitRepositoryManager.FetchChangesAsync(loggedInAccount.Username, UserSettings.GetDecryptedToken());
+        await _gitRepositoryManager.PullChangesAsync("main", loggedInAccount.Username, UserSettings.GetDecryptedToken(), loggedInAccount.Email);
         var result = await _gitRepositoryManager.CreateAndCheckOutBranchAsync(branch);
 
         if (result)
@@ -1319,7 +1319,7 @@ public partial class HistoryViewer : Window
         // Check subsequent commits for existing branches
         for (int i = 0; i < branch.Commits.Count; i++)
         {
-            var commitY = yPos + i * CommitSpacing;
+            var commitY = yPos - i * CommitSpacing;
 
             // This only pushes the column further right, never left. A row taken at a column left
             // of the current choice does not move it.
@@ -1335,10 +1335,10 @@ public partial class HistoryViewer : Window
         // Update mapping for all commits of this branch
         for (int i = 0; i < branch.Commits.Count + 1; i++)
         {
-            // Every slot from the branch's start row through one row past its last commit is
+            // Every slot from the branch's start row up through one row past its last commit is
             // claimed, keyed by the exact double y-value. A later branch only sees the clash if
-            // its rows are computed the same way, as yPos + i * CommitSpacing.
-            _commitPositionMapping[startY + i * CommitSpacing] = branchX;
+            // its rows are computed the same way, as yPos - i * CommitSpacing (drawn upward).
+            _commitPositionMapping[startY - i * CommitSpacing] = branchX;
         }
 
         return branchX;
