@@ -184,8 +184,8 @@ namespace GitHammer.Merge
         {
             foreach (var child in buttonCanvas.Children)
             {
-                // Each button is matched to the first run whose text contains its line. Repeated
-                // or substring lines therefore all land at the first occurrence.
+                // Each button is matched to the first run whose text is its line. Repeated lines
+                // therefore all land at the first occurrence.
                 if (child is Button button && button.Tag is Tuple<ConflictData, string, ConflictSide> data)
                 {
                     string lineText = data.Item2;
@@ -194,10 +194,10 @@ namespace GitHammer.Merge
                          position != null && position.CompareTo(textBox.Document.ContentEnd) < 0;
                          position = position.GetNextContextPosition(LogicalDirection.Forward))
                     {
-                        // Only positions at the start of an element are tested, so a search lands
-                        // on a Run boundary. That matches the one-Run-per-line layout built above.
-                        if (position.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.ElementStart &&
-                            position.GetTextInRun(LogicalDirection.Forward).Contains(lineText))
+                        // Only positions at the start of a Run's text are tested, and each Run holds
+                        // one line plus its newline, as built above.
+                        if (position.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.Text &&
+                            position.GetTextInRun(LogicalDirection.Forward) == lineText + Environment.NewLine)
                         {
                             Rect rect = position.GetCharacterRect(LogicalDirection.Forward);
                             Canvas.SetTop(button, rect.Top);
@@ -306,12 +306,13 @@ namespace GitHammer.Merge
         private void AnimateContentAddition(RichTextBox textBox)
         {
             // The cast relies on the merged box having a solid background, which the XAML sets to
-            // White. After the first call, the background is the animated brush itself.
-            var originalColor = ((SolidColorBrush)textBox.Background).Color;
+            // White. After the first call, the background is the animated brush itself, whose base
+            // value keeps the original colour while it animates.
+            var originalColor = (Color)((SolidColorBrush)textBox.Background).GetAnimationBaseValue(SolidColorBrush.ColorProperty);
             var highlightColor = Color.FromArgb(100, 100, 255, 100);
 
             var animation = new ColorAnimation(highlightColor, originalColor, TimeSpan.FromMilliseconds(800));
-            var brush = new SolidColorBrush(highlightColor);
+            var brush = new SolidColorBrush(originalColor);
             textBox.Background = brush;
             brush.BeginAnimation(SolidColorBrush.ColorProperty, animation);
         }

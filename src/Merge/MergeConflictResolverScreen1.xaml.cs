@@ -22,6 +22,7 @@ namespace GitHammer.Merge
 
         private int _totalConflicts;
         private int _resolvedConflicts = 0;
+        private readonly HashSet<string> _resolvedFiles = new HashSet<string>();
         private int currentResolveIndex;
 
         public MergeConflictResolverScreen1(List<ConflictData> conflicts)
@@ -182,13 +183,12 @@ namespace GitHammer.Merge
 
                 foreach (var line in lines)
                 {
-                    // Marker lines are dropped from the preview. "<<<<<<<" and ">>>>>>>" both
-                    // switch highlighting on, and "=======" switches it off. So after an opening
-                    // marker the lines are tinted up to "=======", then untinted until the closing
-                    // marker, and tinted again after it.
+                    // Marker lines are dropped from the preview. "<<<<<<<" switches highlighting
+                    // on and ">>>>>>>" switches it off; "=======" leaves it on, so both halves of a
+                    // conflict are tinted and the lines after it are not.
                     if (line.StartsWith("<<<<<<<") || line.StartsWith("=======") || line.StartsWith(">>>>>>>"))
                     {
-                        isInConflictMarker = line.StartsWith("<<<<<<<") || line.StartsWith(">>>>>>>");
+                        isInConflictMarker = line.StartsWith("<<<<<<<") || (isInConflictMarker && line.StartsWith("======="));
                     }
                     else
                     {
@@ -232,14 +232,15 @@ namespace GitHammer.Merge
             }
         }
 
-        private void OnConflictResolved()
+        private void OnConflictResolved(string filePath)
         {
-            _resolvedConflicts++;
+            _resolvedFiles.Add(filePath);
+            _resolvedConflicts = _resolvedFiles.Count;
             UpdateProgress(_resolvedConflicts, _totalConflicts);
 
-            // The >= comparison also covers a restarted cycle counting past the total. With zero
-            // conflicts this is never reached, because StartNextConflictResolution does nothing on
-            // an empty list.
+            // Files are counted once each, so a restarted cycle that resolves a file again does
+            // not count it twice. With zero conflicts this is never reached, because
+            // StartNextConflictResolution does nothing on an empty list.
             if (_resolvedConflicts >= _totalConflicts)
             {
                 ConflictsResolved = true;
@@ -359,13 +360,13 @@ namespace GitHammer.Merge
                 // Each file dialog is modal, so the cycle advances one file at a time by
                 // recursion. A cancel or an unresolved result stops the cycle at the current
                 // index, and the main buttons come back. Files already resolved keep their count,
-                // so a later restart from index 0 can count them again.
+                // and a later restart from index 0 does not count them again.
                 if (dialogResult == true && resolutionDialog.IsConflictResolved)
                 {
                     // When this resolves the last file, OnConflictResolved shows the success box
                     // and closes the window. The lines after it still run against the closed
                     // window.
-                    OnConflictResolved();
+                    OnConflictResolved(conflictTool.FilePath);
 
                     currentResolveIndex++;
                     if (currentResolveIndex < Conflicts.Count)
@@ -417,17 +418,21 @@ namespace GitHammer.Merge
             using (var repo = new Repository(UserSettings.GetRepoPath()))
             {
                 // Walks the repository index's conflicts, not the Conflicts list this dialog was
-                // given. A conflicting path that is missing from the working directory is skipped
-                // and stays conflicted. The working file is staged as it currently stands, so
-                // "ours" here means whatever is on disk, conflict markers included if they are
-                // there.
+                // given. Our blob's bytes overwrite the working file, which is then staged. A file
+                // our side deleted is removed from the working directory and the index.
                 foreach (var conflict in repo.Index.Conflicts)
                 {
-                    // Skip files that are missing from the working directory
-                    if (!File.Exists(Path.Combine(repo.Info.WorkingDirectory, conflict.Ours.Path)))
+                    if (conflict.Ours == null)
+                    {
+                        File.Delete(Path.Combine(repo.Info.WorkingDirectory, conflict.Theirs.Path));
+                        repo.Index.Remove(conflict.Theirs.Path);
                         continue;
+                    }
 
                     // Use "ours" version (current/mine)
+                    using (var ourContent = repo.Lookup<Blob>(conflict.Ours.Id).GetContentStream())
+                    using (var file = File.Create(Path.Combine(repo.Info.WorkingDirectory, conflict.Ours.Path)))
+                        ourContent.CopyTo(file);
                     Commands.Stage(repo, conflict.Ours.Path);
                 }
 
@@ -443,18 +448,27 @@ namespace GitHammer.Merge
             using (var repo = new Repository(UserSettings.GetRepoPath()))
             {
                 // Walks the repository index's conflicts, not the Conflicts list. The incoming
-                // blob's text overwrites the working file and is then staged. A failure on one
+                // blob's bytes overwrite the working file, which is then staged; a file their side
+                // deleted is removed from the working directory and the index. A failure on one
                 // entry throws out of the loop, so earlier files are already overwritten and
                 // staged but the index is not written.
                 foreach (var conflict in repo.Index.Conflicts)
                 {
+                    if (conflict.Theirs == null)
+                    {
+                        File.Delete(Path.Combine(repo.Info.WorkingDirectory, conflict.Ours.Path));
+                        repo.Index.Remove(conflict.Ours.Path);
+                        continue;
+                    }
+
                     // Use "theirs" version (incoming changes)
                     // Get content from the "theirs" blob
                     var theirBlob = repo.Lookup<Blob>(conflict.Theirs.Id);
-                    string theirContent = theirBlob.GetContentText();
 
-                    // Write their content to the file
-                    File.WriteAllText(Path.Combine(repo.Info.WorkingDirectory, conflict.Theirs.Path), theirContent);
+                    // Write their content to the file, byte for byte
+                    using (var theirContent = theirBlob.GetContentStream())
+                    using (var file = File.Create(Path.Combine(repo.Info.WorkingDirectory, conflict.Theirs.Path)))
+                        theirContent.CopyTo(file);
 
                     // Stage the file
                     Commands.Stage(repo, conflict.Theirs.Path);

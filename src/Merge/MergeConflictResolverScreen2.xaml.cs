@@ -57,7 +57,9 @@ namespace GitHammer.Merge
             TheirInfo.Text = String.Concat("Changes made by ", conflictData.TheirCommitAuthor, Environment.NewLine, conflictData.TheirCommitMessage);
 
             SetupSelectedAnimation();
-            DisplayCurrentConflict();
+            // Shown once loaded, because a file with no conflict blocks left sets DialogResult and
+            // closes, which a window not yet shown as a dialog cannot do.
+            Loaded += (s, e) => DisplayCurrentConflict();
         }
 
         private void SetupSelectedAnimation()
@@ -409,7 +411,7 @@ namespace GitHammer.Merge
             var current = _conflictBlocks[_currentConflictIndex];
 
             var resolvedContent = GetFinalContentWithMergeMarkersReplaced(current.OriginalConflict, _isMyChangesSelected, _isTheirChangesSelected);
-            ConflictData.MineContent = ConflictData.MineContent.Replace(current.OriginalConflict, resolvedContent);
+            ConflictData.MineContent = ConflictData.MineContent.ReplaceLineEndings().Replace(current.OriginalConflict, resolvedContent);
 
             SaveResolvedContent(resolvedContent, current);
 
@@ -420,8 +422,9 @@ namespace GitHammer.Merge
         private void SaveResolvedContent(string resolvedContent, ConflictBlock conflictBlock)
         {
             string filePath = ConflictData.FilePath;
-            // Read the current file content from disk.
-            string fileContent = File.ReadAllText(filePath);
+            // Read the current file content from disk, with the platform line endings the stored
+            // conflict block has.
+            string fileContent = File.ReadAllText(filePath).ReplaceLineEndings();
 
             // Replace the conflict block (which includes conflict markers)
             // with the resolved content.
@@ -429,6 +432,10 @@ namespace GitHammer.Merge
 
             // Write the updated content back to disk.
             File.WriteAllText(filePath, updatedContent);
+
+            // The file is staged only once its last conflict block is resolved.
+            if (_currentConflictIndex < _conflictBlocks.Count - 1)
+                return;
 
             using (var repo = new Repository(Settings.UserSettings?.GetRepoPath()))
             {
@@ -438,7 +445,7 @@ namespace GitHammer.Merge
 
         private string GetFinalContentWithMergeMarkersReplaced(string content, bool useMine, bool useTheirs)
         {
-            string headMarker = "<<<<<<< HEAD"; // The conflict marker used in Mine
+            string headMarker = "<<<<<<<"; // The conflict marker that opens Mine, whatever its label
             string separatorMarker = "=======";
             string theirMarker = ">>>>>>>";
 
