@@ -422,13 +422,14 @@ namespace GitHammer.Merge
         private void SaveResolvedContent(string resolvedContent, ConflictBlock conflictBlock)
         {
             string filePath = ConflictData.FilePath;
-            // Read the current file content from disk, with the platform line endings the stored
-            // conflict block has.
-            string fileContent = File.ReadAllText(filePath).ReplaceLineEndings();
+            // Read the current file content from disk.
+            string fileContent = File.ReadAllText(filePath);
+            // The stored block has platform line endings; the file keeps its own.
+            string lineEnding = fileContent.Contains("\r\n") ? "\r\n" : "\n";
 
             // Replace the conflict block (which includes conflict markers)
             // with the resolved content.
-            string updatedContent = fileContent.Replace(conflictBlock.OriginalConflict, resolvedContent);
+            string updatedContent = fileContent.Replace(conflictBlock.OriginalConflict.ReplaceLineEndings(lineEnding), resolvedContent.ReplaceLineEndings(lineEnding));
 
             // Write the updated content back to disk.
             File.WriteAllText(filePath, updatedContent);
