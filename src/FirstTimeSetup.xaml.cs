@@ -110,9 +110,7 @@ namespace GitHammer
             if (Settings.UserSettings != null)
             {
                 UserSettings = Settings.UserSettings;
-                var activeAccount = UserSettings.GetActiveAccount();
-                var accountType = activeAccount?.AccountType;
-                SelectedAccountType = accountType;
+                SelectedAccountType = UserSettings.GetActiveAccount()?.AccountType;
                 txtBaseUrl.Text = UserSettings.GetActiveAccount()?.BaseUrl ?? string.Empty;
                 // The engine is restored by comparing the saved text with each item's caption; no
                 // match leaves the selection empty.
@@ -415,8 +413,7 @@ namespace GitHammer
                 // only when nothing usable is picked.
                 if (cmbRepo.SelectedItem is KeyValuePair<string, string> selectedItem)
                 {
-                    var (name, url) = selectedItem;
-                    selectedRemoteRepo = url;
+                    selectedRemoteRepo = selectedItem.Value;
                 }
 
                 if (string.IsNullOrWhiteSpace(selectedRemoteRepo))
@@ -563,7 +560,7 @@ namespace GitHammer
                     // GetStringAsync throws HttpRequestException for non-success status codes,
                     // which lands in the connectivity message below.
                     var response = await client.GetStringAsync(url);
-                    var apiProjects = JsonConvert.DeserializeObject<List<Root>>(response);
+                    var apiProjects = JsonConvert.DeserializeObject<List<GitLabProject>>(response);
 
                     foreach (var project in apiProjects)
                     {

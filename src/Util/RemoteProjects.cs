@@ -3,7 +3,7 @@ namespace GitHammer.Util;
 /// <summary>
 /// A project of GitLab's project list, as FirstTimeSetup reads it.
 /// </summary>
-public class Root
+public class GitLabProject
 {
     public string name { get; set; } = string.Empty;
     public string name_with_namespace { get; set; } = string.Empty;
