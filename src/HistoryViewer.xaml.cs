@@ -185,7 +185,7 @@ public partial class HistoryViewer : Window
     /// <summary>
     /// Calculates the vertical offset for the main branch to avoid overlapping with other branches.
     /// </summary>
-    private double CalculateMainBranchOffset(List<Branch> branches, HashSet<string> mainBranchCommitShAs)
+    private double CalculateMainBranchOffset(List<Branch> branches, HashSet<string> mainBranchCommitShas)
     {
         // Calculate the maximum number of non-main branch commits before the first main branch commit
         int maxCommitsBeforeMain = 0;
@@ -200,7 +200,7 @@ public partial class HistoryViewer : Window
             // Only branches with at least as many commits as main are counted.
             if (branch.Commits.Count >= mainBranch.Commits.Count)
             {
-                var commitsBeforeMain = branch.Commits.Count(commit => !mainBranchCommitShAs.Contains(commit.CommitSha));
+                var commitsBeforeMain = branch.Commits.Count(commit => !mainBranchCommitShas.Contains(commit.CommitSha));
                 maxCommitsBeforeMain = Math.Max(maxCommitsBeforeMain, commitsBeforeMain);
             }
         }
@@ -300,10 +300,8 @@ public partial class HistoryViewer : Window
             // Determine Y-coordinate for the branch's first commit
             double commitStartY = DetermineBranchStartY(branch, y);
 
-            double xBranchPos;
-
             // Calculate X position to avoid overlap
-            xBranchPos = GetXPositionForBranch(xMain, commitStartY, branch);
+            double xBranchPos = GetXPositionForBranch(xMain, commitStartY, branch);
 
 
             // Draw divergence line with improved marker
@@ -623,12 +621,11 @@ public partial class HistoryViewer : Window
     /// </summary>
     private void DrawDivergenceLine(Canvas canvas, double xMain, double yMain, double xBranch, double yBranch, string branchName)
     {
-        var branch = branchName;
         var asciiBranchName = GetAsciiBranchNameUnder(branchName);
-        var branchColor = _branchColors.TryGetValue(branch, out var color) ? color : Brushes.Black;
+        var branchColor = _branchColors.TryGetValue(branchName, out var color) ? color : Brushes.Black;
 
         // Create a draggable dot indicator at the divergence point (xMain, yMain)
-        CreateDivergenceIndicator(canvas, new Point(xMain, yMain), branch);
+        CreateDivergenceIndicator(canvas, new Point(xMain, yMain), branchName);
 
         // Horizontal divergence line
         var divergenceLine = new Line
@@ -684,9 +681,9 @@ public partial class HistoryViewer : Window
         canvas.Children.Add(branchNameText);
 
         // Track the divergence line
-        if (!_divergenceLines.ContainsKey(branch))
+        if (!_divergenceLines.ContainsKey(branchName))
         {
-            _divergenceLines.Add(branch, divergenceLine);
+            _divergenceLines.Add(branchName, divergenceLine);
         }
     }
 
@@ -1088,7 +1085,7 @@ public partial class HistoryViewer : Window
         ellipse.StrokeThickness = 1;
 
         // Reset the size of the potential target
-        ResizeAndRepositionEllipse(ellipse, CommitSpacing / 6, CommitSpacing / 6);
+        ResizeAndRepositionEllipse(ellipse, SizeCommitPoint, SizeCommitPoint);
     }
 
     /// <summary>
@@ -1163,7 +1160,7 @@ public partial class HistoryViewer : Window
     {
         // Every dot passed here, including the 15-pixel dragged indicator and 12-pixel merge dots,
         // ends up 10 pixels wide.
-        ResizeAndRepositionEllipse(ellipse, CommitSpacing / 6, CommitSpacing / 6);
+        ResizeAndRepositionEllipse(ellipse, SizeCommitPoint, SizeCommitPoint);
     }
 
     private ContextMenu CreateCommitContextMenu(string commitSha, bool isLatestCommit)
@@ -1307,7 +1304,6 @@ public partial class HistoryViewer : Window
     /// </summary>
     private double GetXPositionForBranch(double startingX, double yPos, Branch branch)
     {
-        double startY = yPos;
         double branchX = startingX + BranchSpacing;
 
         // Check existing branches at the starting Y position
@@ -1338,7 +1334,7 @@ public partial class HistoryViewer : Window
             // Every slot from the branch's start row up through one row past its last commit is
             // claimed, keyed by the exact double y-value. A later branch only sees the clash if
             // its rows are computed the same way, as yPos - i * CommitSpacing (drawn upward).
-            _commitPositionMapping[startY - i * CommitSpacing] = branchX;
+            _commitPositionMapping[yPos - i * CommitSpacing] = branchX;
         }
 
         return branchX;
