@@ -231,7 +231,7 @@ namespace GitHammer
         /// Only one ChangesWindow is used. An open one is refreshed in place and keeps its
         /// position; only a new one is positioned, filled and animated.
         /// </summary>
-        private void ViewModel_ShowChangesRequested(object sender, List<Containers.Change> changes)
+        private void ViewModel_ShowChangesRequested(object sender, List<Change> changes)
         {
             // Check if the window is already open
             var changesWindow = Application.Current.Windows.OfType<ChangesWindow>().FirstOrDefault();

@@ -24,7 +24,7 @@ namespace GitHammer
 
         private void LoadSettings()
         {
-            Helpers.UserSettings savedSettings = UserSettings.Load();
+            UserSettings savedSettings = UserSettings.Load();
 
             // With no saved settings, only the repo tabs, "+" tab and a blank account are built.
             if (savedSettings != null)
@@ -67,7 +67,7 @@ namespace GitHammer
         private void SaveSettings_Click(object sender, RoutedEventArgs e)
         {
             // Create a new UserSettings object
-            var settings = new Helpers.UserSettings
+            var settings = new UserSettings
             {
                 // Save global settings (engine expertise and unity engine path)
                 ExpertiseLevel = (cmbGlobalExpertiseLevel.SelectedItem as ComboBoxItem)?.Content.ToString(),
@@ -212,7 +212,7 @@ namespace GitHammer
         private void PopulateAccountsComboBox(ComboBox comboBox)
         {
             // Populate with saved account names
-            Helpers.UserSettings savedSettings = UserSettings.Load();
+            UserSettings savedSettings = UserSettings.Load();
             if (savedSettings != null)
             {
                 foreach (var account in savedSettings.Accounts)
@@ -281,7 +281,7 @@ namespace GitHammer
         private void LoadAccounts()
         {
             AccountSetupStackPanel.Children.Clear();
-            Helpers.UserSettings savedSettings = UserSettings.Load();
+            UserSettings savedSettings = UserSettings.Load();
 
             if (savedSettings != null)
             {
@@ -298,9 +298,9 @@ namespace GitHammer
             }
         }
 
-        private List<Helpers.UserAccount> CollectAccountDetails()
+        private List<UserAccount> CollectAccountDetails()
         {
-            List<Helpers.UserAccount> accounts = new List<Helpers.UserAccount>();
+            List<UserAccount> accounts = new List<UserAccount>();
 
             // The foreach casts every child to GroupBox, so only GroupBox elements may be added to
             // AccountSetupStackPanel.
@@ -320,7 +320,7 @@ namespace GitHammer
                     if (cmbAccountType != null && txtUsername != null && txtEmail != null && pwdPassword != null && txtToken != null)
                     {
                         var selectedItem = cmbAccountType.SelectedItem as ComboBoxItem;
-                        accounts.Add(new Helpers.UserAccount
+                        accounts.Add(new UserAccount
                         {
                             AccountType = selectedItem?.Content.ToString(),
                             Username = txtUsername.Text,
@@ -338,7 +338,7 @@ namespace GitHammer
             return accounts;
         }
 
-        private void AddAccountUI(Helpers.UserAccount account = null)
+        private void AddAccountUI(UserAccount account = null)
         {
             // The index only grows for the life of the window, so removing a group leaves a gap in
             // the header numbers. Control names stay unique within each panel.
@@ -549,19 +549,18 @@ namespace GitHammer
         {
             // The file dialog is used as a folder picker. CheckFileExists is false, so the
             // placeholder file name is accepted, and only its directory part is kept.
-            OpenFileDialog sfd = new OpenFileDialog
+            OpenFileDialog dialog = new OpenFileDialog
             {
                 CheckFileExists = false,
                 CheckPathExists = true,
                 Filter = "Folders|\n",
                 FileName = "Select Folder"
             };
-            bool? result = sfd.ShowDialog();
-            if (result.GetValueOrDefault())
+            if (dialog.ShowDialog() == true)
             {
                 // GetDirectoryName returns null or empty for a root or unusable path. In that case
                 // the text box is left unchanged.
-                string dir = System.IO.Path.GetDirectoryName(sfd.FileName);
+                string dir = System.IO.Path.GetDirectoryName(dialog.FileName);
                 if (!string.IsNullOrWhiteSpace(dir))
                 {
                     textBox.Text = dir;

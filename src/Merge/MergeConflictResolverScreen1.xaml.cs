@@ -351,10 +351,10 @@ namespace GitHammer.Merge
         {
             if (currentResolveIndex < Conflicts.Count)
             {
-                var conflictTool = Conflicts[currentResolveIndex];
-                txtCurrentFile.Text = $"Resolving: {ShortenPath(conflictTool.FilePath)}";
+                var conflict = Conflicts[currentResolveIndex];
+                txtCurrentFile.Text = $"Resolving: {ShortenPath(conflict.FilePath)}";
 
-                var resolutionDialog = new MergeConflictResolverScreen2(conflictTool);
+                var resolutionDialog = new MergeConflictResolverScreen2(conflict);
                 bool? dialogResult = resolutionDialog.ShowDialog();
 
                 // Each file dialog is modal, so the cycle advances one file at a time by
@@ -366,7 +366,7 @@ namespace GitHammer.Merge
                     // When this resolves the last file, OnConflictResolved shows the success box
                     // and closes the window. The lines after it still run against the closed
                     // window.
-                    OnConflictResolved(conflictTool.FilePath);
+                    OnConflictResolved(conflict.FilePath);
 
                     currentResolveIndex++;
                     if (currentResolveIndex < Conflicts.Count)
