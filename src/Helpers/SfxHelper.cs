@@ -10,7 +10,7 @@ public class SfxHelper
 {
     private readonly MediaPlayer _playerSfx = new();
     /// <summary>
-    /// Never changed in the shown code, so the hover sound always resolves to Confirm1.wav.
+    /// Never changed, so the hover sound always resolves to Confirm1.wav.
     /// </summary>
     private int currMouseOver = 1;
 

@@ -156,7 +156,6 @@ namespace GitHammer.Merge
         {
             // Process conflicts
             var (mineLines, theirLines) = ProcessConflict(ConflictData.MineContent);
-            List<ConflictBlock> conflictBlocks = ProcessConflicts(ConflictData.MineContent);
 
             PopulateRichTextBox(MyChangesTextBox, mineLines);
             PopulateRichTextBox(TheirChangesTextBox, theirLines);

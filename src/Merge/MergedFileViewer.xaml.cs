@@ -31,7 +31,6 @@ namespace GitHammer.Merge
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             // Save changes and close the window
-            string updatedContent = new TextRange(txtMergedContent.Document.ContentStart, txtMergedContent.Document.ContentEnd).Text;
             DialogResult = true; // Indicate that changes were saved
             Close();
         }
